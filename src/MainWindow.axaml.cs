@@ -13,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Path = System.IO.Path;
 
 namespace TimeFactorWorkbench
 {

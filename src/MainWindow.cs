@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             var ar = (System.Collections.Generic.IDictionary<object, object?>)app2.Resources;
             ar["TfTabBrush"] = B(t.Dark ? Color.Parse("#2A2A2A") : Color.Parse("#E2E2E2"));
             ar["TfTabHoverBrush"] = B(t.Dark ? Color.Parse("#363636") : Color.Parse("#EEEEEE"));
-            ar["TfTabSelectedBrush"] = B(t.Dark ? Color.Parse("#202020") : Color.White);
+            ar["TfTabSelectedBrush"] = B(t.Dark ? Color.Parse("#202020") : Colors.White);
             ar["TfTabBorderBrush"] = B(t.Dark ? Color.Parse("#5A5A5A") : Color.Parse("#9A9A9A"));
             ar["TfTabTextBrush"] = B(t.Dark ? Color.Parse("#F2F2F2") : Color.Parse("#1B1B1B"));
             ar["TfTabRowAltBrush"] = B(t.Dark ? Color.Parse("#2A2A2A") : Color.Parse("#F3F3F3"));
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
         var tcs = new TaskCompletionSource<TfSetup?>();
         // Any SysEx that doesn't parse as a setup is ignored, so only a real setup reply completes
         // the wait. TrySetResult keeps extra replies harmless.
-        Action<byte[]> handler = raw => { var s = TfSetup.Parse(raw); if (s != null) tcs.TrySetResult(s); };
+        Action<byte[]> handler = raw => { var s = TfSetup.FromSysex(raw); if (s != null) tcs.TrySetResult(s); };
         midi.SysexReceived += handler;
         try
         {

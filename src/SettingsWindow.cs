@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 
 namespace TimeFactorWorkbench
@@ -387,7 +388,7 @@ namespace TimeFactorWorkbench
                 return;
             }
             Directory.CreateDirectory(BackupFolder);
-            var start = await StorageProvider.TryGetFolderFromPathAsync(BackupFolder);
+            var start = await StorageProvider.TryGetFolderFromPathAsync(new Uri(BackupFolder));
             var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
             {
                 Title = "Restore TimeFactor Setup",

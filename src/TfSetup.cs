@@ -136,9 +136,10 @@ public class TfSetup
 
     /// <summary>
     /// Compares only lines both images share, skipping [SYSTEM] and this image's C_ line. A value
-    /// present on one side only shows as "-". Positions are 0-based within each line.
+    /// present on one side only shows as "-". Positions are 0-based within each line. Without
+    /// compareData the run-time values (Volatile) are left out.
     /// </summary>
-    public List<string> Differences(TfSetup other, bool ignoreVolatile = false)
+    public List<string> Differences(TfSetup other, bool compareData = true)
     {
         var d = new List<string>();
         for (int l = 1; l < Math.Min(lines.Count, other.lines.Count); l++)
@@ -150,7 +151,7 @@ public class TfSetup
             {
                 var x = i < a.Length ? a[i] : "-"; var y = i < b.Length ? b[i] : "-";
                 if (x == y) continue;
-                if (ignoreVolatile && IsVolatile(l, i)) continue;
+                if (!compareData && IsVolatile(l, i)) continue;
                 d.Add($"line {l}, value {i}: {x} -> {y}");
             }
         }
