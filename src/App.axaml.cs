@@ -1,3 +1,4 @@
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -17,7 +18,11 @@ public class App : Application
         // Non-desktop lifetimes get no window here.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.MainWindow = new MainWindow();
+            var window = new MainWindow();
+            // --simulator attaches the software pedal before the window opens, so the window
+            // connects to it at start.
+            if (desktop.Args?.Contains("--simulator") == true) window.Midi.Simulator = new TfSimulator(window.Midi);
+            desktop.MainWindow = window;
         }
 
         // Call the base only after MainWindow is assigned, so the desktop lifetime already has a

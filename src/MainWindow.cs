@@ -458,9 +458,9 @@ public partial class MainWindow : Window
             string? guessOut = TfMidi.GuessPort(outs);
             CboIn.SelectedItem = guessIn ?? ins.FirstOrDefault();
             CboOut.SelectedItem = guessOut ?? outs.FirstOrDefault();
-            // Connects automatically only when both an input and an output were recognised;
-            // otherwise the first port is just preselected.
-            if (autoConnect && guessIn != null && guessOut != null) Connect();
+            // Connects automatically only when both an input and an output were recognised, or
+            // the software pedal is attached; otherwise the first port is just preselected.
+            if (autoConnect && ((guessIn != null && guessOut != null) || midi.Simulator != null)) Connect();
             else if (guessIn == null) Status("TimeFactor not found. Connect it by USB, then click Refresh.");
         }
         catch (Exception ex) { Status($"Couldn't list MIDI ports: {ex.Message}"); }
@@ -468,16 +468,17 @@ public partial class MainWindow : Window
 
     private async void Connect()
     {
-        // Both ports must be chosen before opening. A failure below closes MIDI again so no
-        // half-open connection is left behind.
-        if (CboIn.SelectedItem is not string inName || CboOut.SelectedItem is not string outName)
+        // Both ports must be chosen before opening, unless the software pedal takes their place.
+        // A failure below closes MIDI again so no half-open connection is left behind.
+        string? inName = CboIn.SelectedItem as string, outName = CboOut.SelectedItem as string;
+        if (midi.Simulator == null && (inName == null || outName == null))
         { Status("Choose the TimeFactor's MIDI In and MIDI Out first."); return; }
         try
         {
-            midi.Open(inName, outName);
+            if (midi.Simulator == null) midi.Open(inName!, outName!);
             UpdateConnectedLed();
             TxtConnected.Text = "Connected";
-            ToolTip.SetTip(TxtConnected, $"Connected to {inName}");
+            ToolTip.SetTip(TxtConnected, $"Connected to {(midi.Simulator != null ? "the software pedal" : inName)}");
             Status("Connected. Reading the pedal's current sound...");
             UpdateButtons();
             await GetFromPedal(showMessages: false);
