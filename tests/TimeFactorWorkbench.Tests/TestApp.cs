@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Xunit;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TimeFactorWorkbench.Tests.TestApp))]
+// The window tests share the one UI thread and HOME, so they take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TimeFactorWorkbench.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>No test ever reads or writes the real home folder.</summary>
+    [ModuleInitializer]
+    internal static void KeepOutOfHome() => FreshHome();
+
+    /// <summary>Points HOME (and with it settings, patches, backups and the preset cache) at a new
+    /// empty folder.</summary>
+    public static string FreshHome()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "tfwb-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        return home;
+    }
+}
+
+/// <summary>Drives the real windows as a user does: clicks, key presses, and answers to dialogs.</summary>
+public static class Ui
+{
+    /// <summary>A main window with the software pedal attached as --simulator attaches it,
+    /// shown and connected, its sound read.</summary>
+    public static async Task<(MainWindow window, TfSimulator pedal)> OpenWithPedal()
+    {
+        var window = new MainWindow();
+        var pedal = new TfSimulator(window.Midi);
+        window.Midi.Simulator = pedal;
+        window.Show();
+        await Until(() => window.TxtStatus.Text!.StartsWith("Read "));
+        await Until(() => Field<int[]?>(window, "knobCc") != null);
+        return (window, pedal);
+    }
+
+    public static async Task Until(Func<bool> done, int timeoutMs = 8000)
+    {
+        var end = DateTime.Now.AddMilliseconds(timeoutMs);
+        while (!done())
+        {
+            if (DateTime.Now > end) throw new TimeoutException("The window didn't get there in time.");
+            await Wait(20);
+        }
+    }
+
+    /// <summary>Lets the window's timers and posted work run for a while.</summary>
+    public static async Task Wait(int ms)
+    {
+        var end = DateTime.Now.AddMilliseconds(ms);
+        do { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); } while (DateTime.Now < end);
+    }
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static void Press(Control control, Key key) =>
+        control.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
+
+    /// <summary>Waits for the owner's dialog that has a button labelled so, clicks it, and
+    /// returns the dialog's text.</summary>
+    public static async Task<string> Answer(Window owner, string label)
+    {
+        Button? button = null;
+        await Until(() => (button = owner.OwnedWindows.SelectMany(d => d.GetLogicalDescendants().OfType<Button>())
+            .FirstOrDefault(b => b.Content as string == label)) != null);
+        var dialog = (Window)TopLevel.GetTopLevel(button)!;
+        string text = dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
+        Click(button!);
+        await Until(() => !owner.OwnedWindows.Contains(dialog));
+        return text;
+    }
+
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+}
