@@ -20,7 +20,7 @@ public partial class MainWindow
 {
     // Where the most recently read list of presets is kept, as one .syx file.
     private static string PresetCacheFile => System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify),
         "SyveVo", "TimeFactor Workbench", "LastPresets.syx");
 
     private void SetupPresetsPanel()

@@ -366,8 +366,10 @@ namespace TimeFactorWorkbench
         }
 
         public TfMidi Midi => midi;
+        // DoNotVerify: a folder that isn't there yet (Documents on a new Linux account) would
+        // otherwise come back empty and put the patches in the working folder.
         public static string PatchFolder => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SyveVo", "TimeFactor Patches");
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "SyveVo", "TimeFactor Patches");
 
         private static Avalonia.Media.SolidColorBrush B(Color c) => new(c, 1.0);
     }

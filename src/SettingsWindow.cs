@@ -56,7 +56,7 @@ namespace TimeFactorWorkbench
 
         /// <summary>Where settings files live.</summary>
         public static string BackupFolder => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
             "SyveVo", "TimeFactor Backups");
 
         public SettingsWindow(MainWindow owner)

@@ -21,7 +21,7 @@ public sealed class TfSettings
     public int TapCc     { get; set; } = 82;
 
     static string FilePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                      "Harbor Lane Sound", "TimeFactor Workbench", "settings.json");
 
     /// <summary>
