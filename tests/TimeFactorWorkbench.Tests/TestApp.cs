@@ -80,18 +80,39 @@ public static class Ui
 
     /// <summary>Waits for the owner's dialog that has a button labelled so, clicks it, and
     /// returns the dialog's text.</summary>
-    public static async Task<string> Answer(Window owner, string label)
+    public static async Task<string> Answer(Window owner, string label, string? typed = null, int timeoutMs = 8000)
     {
         Button? button = null;
         await Until(() => (button = owner.OwnedWindows.SelectMany(d => d.GetLogicalDescendants().OfType<Button>())
-            .FirstOrDefault(b => b.Content as string == label)) != null);
+            .FirstOrDefault(b => b.Content as string == label)) != null, timeoutMs);
         var dialog = (Window)TopLevel.GetTopLevel(button)!;
         string text = dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
+        if (typed != null) dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = typed;
         Click(button!);
         await Until(() => !owner.OwnedWindows.Contains(dialog));
         return text;
     }
 
+    /// <summary>A left click at the middle of a control, through the window's pointer.</summary>
+    public static void MouseClick(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+    }
+
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    public static T Static<T>(string name) =>
+        (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+    /// <summary>The list of the pedal's presets, kept where the window keeps it after a read.</summary>
+    public static void KeepPresetList(TfPatch[] presets)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "SyveVo", "TimeFactor Workbench", "LastPresets.syx");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, presets.SelectMany(p => p.ToSysex()).ToArray());
+    }
 }
