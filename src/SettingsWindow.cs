@@ -401,7 +401,12 @@ namespace TimeFactorWorkbench
             });
             // An empty list means the picker was cancelled.
             if (files.Count == 0) return;
-            var path = files[0].TryGetLocalPath();
+            await RestoreFromPath(files[0].TryGetLocalPath());
+        }
+
+        /// <summary>The restore once a file is chosen: checks it, confirms, sends it and compares.</summary>
+        internal async Task RestoreFromPath(string? path)
+        {
             TfSetup? file = null;
             // Any read or parse error is treated as an invalid file. A missing local path also
             // ends up here.
