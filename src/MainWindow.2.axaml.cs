@@ -172,6 +172,9 @@ public partial class MainWindow : Window
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{PatchFolder}\"") { UseShellExecute = true });
             else if (OperatingSystem.IsMacOS())
                 System.Diagnostics.Process.Start("open", $"\"{PatchFolder}\"");
+            // Other systems hand the folder to the desktop's file manager, as OpenUrl does a page.
+            else
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PatchFolder!) { UseShellExecute = true });
         }
         catch (Exception e) { Status("Couldn't open the folder: " + e.Message); }
     }
