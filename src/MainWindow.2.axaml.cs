@@ -136,8 +136,10 @@ public partial class MainWindow : Window
             if (p != null)
             {
                 p.Name = name;
+                // A name that differs only in case is another file where names are case-sensitive.
+                bool sameFile = File.Exists(target) && string.Equals(target, item.Path, StringComparison.OrdinalIgnoreCase);
                 p.Save(target);
-                if (!string.Equals(target, item.Path, StringComparison.OrdinalIgnoreCase))
+                if (!sameFile)
                     File.Delete(item.Path);
             }
             else

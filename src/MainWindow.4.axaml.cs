@@ -65,7 +65,7 @@ public class Knob : Control
     static Knob()
     {
         AffectsRender<Knob>(ValueProperty, TrackBrushProperty, ValueBrushProperty,
-                            BodyBrushProperty, PointerBrushProperty, IsEnabledProperty);
+                            BodyBrushProperty, PointerBrushProperty, IsEnabledProperty, IsFocusedProperty);
         // Focusable by default so the arrow and page keys reach OnKeyDown.
         FocusableProperty.OverrideDefaultValue<Knob>(true);
     }

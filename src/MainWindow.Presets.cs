@@ -70,7 +70,7 @@ public partial class MainWindow
 
         var menu = new ContextMenu();
         var play = new MenuItem { Header = "Play on Pedal" };
-        play.Click += async (_, _) => { if (LstPresets.SelectedItem is PresetItem item) await PlayPreset(item); };
+        play.Click += async (_, _) => { if (!readingPresets && LstPresets.SelectedItem is PresetItem item) await PlayPreset(item); };
         var save = new MenuItem { Header = "Save to My Patches..." };
         save.Click += async (_, _) => await PresetToMyPatches();
         menu.Items.Add(play);
@@ -186,8 +186,8 @@ public partial class MainWindow
         PrgPresets.Value = 0;
         TxtPresetCount.Text = "Starting...";
 
-        // The sound before reading, so it can be sent back afterwards.
-        var original = await RequestFromPedal();
+        // The sound before reading, so it can be sent back afterwards; one retry, as for each preset.
+        var original = await RequestFromPedal() ?? await RetryRequest();
         int presetBefore = currentPreset;
         var found = new List<PresetItem>();
         var previous = presets.ToList();
@@ -295,7 +295,7 @@ public partial class MainWindow
             SaveCache();
             lastReadText = $"The list shown was read {System.DateTime.Now:d MMM yyyy h:mm tt}.";
         }
-        if (notListening || found.Count == 0)
+        if (notListening || (found.Count == 0 && !stopReading))
             problem ??= "The pedal didn't change preset when asked. In Settings > MIDI, "
                 + "check that Receive channel is Omni (or channel "
                 + $"{settings.MidiChannel}), and that program change receiving (RCV MAP) "

@@ -243,23 +243,25 @@ namespace TimeFactorWorkbench
                 await Dialogs.Message(this, $"Read the pedal's setup.\n\nFirmware: {read.Firmware}");
         }
 
-        /// <summary>Saves the settings the pedal last sent us as a .syx file.</summary>
-        private async Task SaveToFile()
+        /// <summary>Saves the settings the pedal last sent us as a .syx file; false if it couldn't.</summary>
+        private async Task<bool> SaveToFile()
         {
             // Nothing can be saved until a read has succeeded.
-            if (setup == null) return;
+            if (setup == null) return false;
             try
             {
                 Directory.CreateDirectory(BackupFolder);
                 var path = Path.Combine(BackupFolder,
-                    $"TimeFactor-Setup-{DateTime.Now:yyyy-MM-dd-HHmm}.syx");
+                    $"TimeFactor-Setup-{DateTime.Now:yyyy-MM-dd-HHmmss}.syx");
                 File.WriteAllBytes(path, setup.Raw);
                 txtBackupStatus.Text = "Saved to Documents > SyveVo > TimeFactor Backups > " +
                                        Path.GetFileName(path);
+                return true;
             }
             catch (Exception ex)
             {
                 await Dialogs.Message(this, "Couldn't save the file.\n\nDetails: " + ex.Message);
+                return false;
             }
         }
 
@@ -279,7 +281,7 @@ namespace TimeFactorWorkbench
                 return;
             // The backup is written before anything is sent, so the file holds the settings as
             // they were before the test.
-            await SaveToFile();
+            if (!await SaveToFile()) return;
             var before = setup;
             try
             {
@@ -334,7 +336,7 @@ namespace TimeFactorWorkbench
                     "set it back to C82?\n\nA copy of your settings is saved to the TimeFactor Backups folder " +
                     "first.", "Run Test"))
                 return;
-            await SaveToFile();
+            if (!await SaveToFile()) return;
             var before = setup;
             string result;
             try
@@ -426,7 +428,7 @@ namespace TimeFactorWorkbench
             if (current != null)
             {
                 setup = current;
-                await SaveToFile();
+                if (!await SaveToFile()) return;
             }
             try { main.SendRawSysex(file.Raw); }
             catch (Exception ex) { await Dialogs.Message(this, "Couldn't send to the pedal.\n\nDetails: " + ex.Message); return; }
@@ -883,7 +885,7 @@ namespace TimeFactorWorkbench
             }
             setup = latest;
             // Here SaveToFile backs up the fresh block, because setup was just replaced with it.
-            await SaveToFile();
+            if (!await SaveToFile()) return;
             var toSend = SetupFromPages(latest);
             // If there are no differences, nothing is sent, so the pedal is not rewritten for
             // nothing.

@@ -18,8 +18,8 @@ public class StompSwitch : Control
 
     static StompSwitch()
     {
-        // Without this, disabling the switch would not repaint the dimmed state.
-        AffectsRender<StompSwitch>(IsEnabledProperty);
+        // Without these, disabling the switch would not repaint the dimmed state, nor focus the ring.
+        AffectsRender<StompSwitch>(IsEnabledProperty, IsFocusedProperty);
         // The switch must take focus, or Space and Enter and the focus ring in Render never apply.
         FocusableProperty.OverrideDefaultValue<StompSwitch>(true);
     }

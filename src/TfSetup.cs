@@ -52,7 +52,7 @@ public class TfSetup
                                       .FirstOrDefault(t => t.Contains('.')) ?? "unknown";
     public string ProductCode { get {
         var t = lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        return t.Length < 3 ? "" : t[1] + " " + t[2];
+        return t.Length < 3 ? "" : string.Join(" ", t.Skip(2));
     }}
     private int ChecksumLine => lines.FindIndex(l => l.StartsWith("C_"));
     /// <summary>

@@ -53,6 +53,12 @@ public class MainWindowTests
         TestApp.FreshHome();
         var (window, pedal) = await OpenWithPedal();
         var mix = Field<Knob[]>(window, "knobs")[9];
+        // Focus draws the knob's own ring, and losing it takes the ring away.
+        var plain = Drawn(window, mix);
+        mix.Focus();
+        Assert.NotEqual(plain, Drawn(window, mix));
+        window.BtnConnect.Focus();
+        Assert.Equal(plain, Drawn(window, mix));
         Press(mix, Key.PageDown);   // 99% -> 89%
         await Until(() => pedal.EditBuffer.GetKnob(9) == (int)Math.Round(89 * 32736.0 / 100));
 
@@ -82,7 +88,13 @@ public class MainWindowTests
         TestApp.FreshHome();
         var (window, _) = await OpenWithPedal();
         IBrush on = Static<IBrush>("LedRed"), off = Static<IBrush>("LedOff");
-        Press(Field<StompSwitch>(window, "BtnActive"), Key.Space);
+        var active = Field<StompSwitch>(window, "BtnActive");
+        var plain = Drawn(window, active);
+        active.Focus();
+        Assert.NotEqual(plain, Drawn(window, active));
+        window.BtnConnect.Focus();
+        Assert.Equal(plain, Drawn(window, active));
+        Press(active, Key.Space);
         await Until(() => window.TxtStatus.Text == "Pedal bypassed.");
         Assert.Same(off, Field<Ellipse>(window, "LedActive").Fill);
 
@@ -128,6 +140,8 @@ public class MainWindowTests
 
         pedal.Sysex(setup.Raw);
         pedal.ProgramChange(1, 5);
+        // The pedal misses the first ask for its sound; the read still puts it back.
+        window.Midi.Simulator = new MissesFirstRequest(window, pedal);
         Click(window.BtnReadPresets);
         await Answer(window, "Read Presets");
         await Until(() => window.BtnReadPresets.Content as string == "Stop");
@@ -140,6 +154,19 @@ public class MainWindowTests
         var again = new MainWindow();
         Assert.Equal(100, again.LstPresets.ItemCount);
         Assert.Equal("50:2  Loop 100", again.LstPresets.Items[99]!.ToString());
+    }
+
+    /// <summary>The software pedal, deaf to the first request for its sound once a read has begun.</summary>
+    sealed class MissesFirstRequest(MainWindow window, TfSimulator pedal) : ITfSimulator
+    {
+        bool missed;
+        public void Sysex(byte[] message)
+        {
+            if (!missed && Field<bool>(window, "readingPresets") && message[4] == TfPatch.ProgramWant) missed = true;
+            else pedal.Sysex(message);
+        }
+        public void ControlChange(int channel, int controller, int value) => pedal.ControlChange(channel, controller, value);
+        public void ProgramChange(int channel, int program) => pedal.ProgramChange(channel, program);
     }
 
     [AvaloniaFact]

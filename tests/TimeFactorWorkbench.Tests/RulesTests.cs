@@ -85,6 +85,7 @@ public class RulesTests
     {
         var setup = Setup();
         Assert.Equal("5.0.1[3]", setup.Firmware);
+        Assert.Equal("TF", setup.ProductCode);
         Assert.Equal(1, setup.Get(TfSetup.RcvChannel));
         Assert.Equal(0x57, setup.GetValue(1, 4));
         Assert.True(setup.ChecksumOk);

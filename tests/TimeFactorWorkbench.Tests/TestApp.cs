@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -22,7 +23,8 @@ namespace TimeFactorWorkbench.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // Drawn with Skia in the program's own font, so a test can look at what a control draws.
+        AppBuilder.Configure<App>().UseSkia().WithInterFont().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>No test ever reads or writes the real home folder.</summary>
     [ModuleInitializer]
@@ -99,6 +101,19 @@ public static class Ui
         var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
+    }
+
+    /// <summary>The pixels of a control as the window draws it now.</summary>
+    public static byte[] Drawn(Window window, Control control)
+    {
+        using var frame = window.CaptureRenderedFrame()!;
+        var area = new PixelRect(PixelPoint.FromPoint(control.TranslatePoint(default, window)!.Value, 1),
+            PixelSize.FromSize(control.Bounds.Size, 1));
+        var pixels = new byte[area.Width * area.Height * 4];
+        var pinned = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        try { frame.CopyPixels(area, pinned.AddrOfPinnedObject(), pixels.Length, area.Width * 4); }
+        finally { pinned.Free(); }
+        return pixels;
     }
 
     public static T Field<T>(object owner, string name) =>
