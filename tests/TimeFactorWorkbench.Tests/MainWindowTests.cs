@@ -53,12 +53,7 @@ public class MainWindowTests
         TestApp.FreshHome();
         var (window, pedal) = await OpenWithPedal();
         var mix = Field<Knob[]>(window, "knobs")[9];
-        // Focus draws the knob's own ring, and losing it takes the ring away.
-        var plain = Drawn(window, mix);
-        mix.Focus();
-        Assert.NotEqual(plain, Drawn(window, mix));
-        window.BtnConnect.Focus();
-        Assert.Equal(plain, Drawn(window, mix));
+        FocusDrawsAndClearsItsRing(window, mix);
         Press(mix, Key.PageDown);   // 99% -> 89%
         await Until(() => pedal.EditBuffer.GetKnob(9) == (int)Math.Round(89 * 32736.0 / 100));
 
@@ -89,11 +84,7 @@ public class MainWindowTests
         var (window, _) = await OpenWithPedal();
         IBrush on = Static<IBrush>("LedRed"), off = Static<IBrush>("LedOff");
         var active = Field<StompSwitch>(window, "BtnActive");
-        var plain = Drawn(window, active);
-        active.Focus();
-        Assert.NotEqual(plain, Drawn(window, active));
-        window.BtnConnect.Focus();
-        Assert.Equal(plain, Drawn(window, active));
+        FocusDrawsAndClearsItsRing(window, active);
         Press(active, Key.Space);
         await Until(() => window.TxtStatus.Text == "Pedal bypassed.");
         Assert.Same(off, Field<Ellipse>(window, "LedActive").Fill);

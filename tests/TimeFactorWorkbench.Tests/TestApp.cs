@@ -103,8 +103,18 @@ public static class Ui
         window.MouseUp(at, MouseButton.Left);
     }
 
+    /// <summary>Focus draws the control's own ring, and losing it takes the ring away.</summary>
+    public static void FocusDrawsAndClearsItsRing(MainWindow window, Control control)
+    {
+        var plain = Drawn(window, control);
+        control.Focus();
+        Assert.NotEqual(plain, Drawn(window, control));
+        window.BtnConnect.Focus();
+        Assert.Equal(plain, Drawn(window, control));
+    }
+
     /// <summary>The pixels of a control as the window draws it now.</summary>
-    public static byte[] Drawn(Window window, Control control)
+    static byte[] Drawn(Window window, Control control)
     {
         using var frame = window.CaptureRenderedFrame()!;
         var area = new PixelRect(PixelPoint.FromPoint(control.TranslatePoint(default, window)!.Value, 1),
