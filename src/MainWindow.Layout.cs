@@ -1,6 +1,3 @@
-#pragma warning disable CS0169, CS0414, CS0649
-#nullable enable
-
 using System;
 using Avalonia;
 using Avalonia.Controls;
@@ -17,11 +14,9 @@ using Avalonia.Styling;
 
 namespace TimeFactorWorkbench
 {
-    
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : global::Avalonia.Controls.Window
+    // The window's controls and styles, built in code: the top bar, the status bar, the two
+    // tabs and the canvas the pedal face is drawn on.
+    public partial class MainWindow : Window
     {
         internal DockPanel Root = null!;
         internal Border TopBar = null!;
