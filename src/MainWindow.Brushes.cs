@@ -20,9 +20,9 @@ namespace TimeFactorWorkbench
         // LED colors / labels
         private static readonly IBrush LedOff = new SolidColorBrush(Color.Parse("#3A2200"));    // dim amber
         /// <summary>
-        /// The color is the bright amber partner of LedOff's dim amber, whatever the name says.
+        /// The bright amber partner of LedOff's dim amber.
         /// </summary>
-        private static readonly IBrush LedRed = new SolidColorBrush(Color.Parse("#FF9A1F"));    // bright amber
+        private static readonly IBrush LedOn = new SolidColorBrush(Color.Parse("#FF9A1F"));    // bright amber
         private static readonly IBrush LedGreen = new SolidColorBrush(Color.Parse("#34C759"));    // green
 
         /// <summary>

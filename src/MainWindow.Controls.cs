@@ -16,26 +16,26 @@ public partial class MainWindow
     /// </summary>
     private void ApplyPedalColours(TfTheme t)
     {
-        IBrush accent;
+        IBrush label;
         IBrush smallLabel;
         IBrush subLabel;
         if (t.FullFace)
         {
-            var inverseGrad = Gradient(t.Face, 0.10, 0.18, false);
-            accent = new SolidColorBrush(t.FaceText);
+            var faceGradient = Gradient(t.Face, 0.10, 0.18, false);
+            label = new SolidColorBrush(t.FaceText);
             smallLabel = new SolidColorBrush(Color.FromArgb(192, t.FaceText.R, t.FaceText.G, t.FaceText.B));
             // Dark face text means a light face, so the theme's accent is used for sublabels;
             // light face text gets a pale blue that shows on a dark face.
             subLabel = new SolidColorBrush(t.FaceText.R < 128 ? t.Accent : Color.Parse("#BFE6FF"));
-            TopPanel.Background = inverseGrad;
-            BottomPanel.Background = inverseGrad;
-            Stripe.Background = inverseGrad;
+            TopPanel.Background = faceGradient;
+            BottomPanel.Background = faceGradient;
+            Stripe.Background = faceGradient;
             // With the whole face one colour the stripe needs no border to set it apart.
             Stripe.BorderThickness = new Thickness(0);
         }
         else
         {
-            accent = LabelBrush;
+            label = LabelBrush;
             smallLabel = SmallLabelBrush;
             subLabel = new SolidColorBrush(Color.Parse("#7FC4FF"));
             TopPanel.Background = Gradient(Color.Parse("#3A3A3A"), 0.10, 0.18, false);
@@ -45,7 +45,7 @@ public partial class MainWindow
         }
         // Only controls already added to these lists are recoloured, so the knobs and footswitches
         // must be placed before a theme is applied.
-        foreach (var tb in panelLabels) tb.Foreground = accent;
+        foreach (var tb in panelLabels) tb.Foreground = label;
         foreach (var tb in panelSmall) tb.Foreground = smallLabel;
         foreach (var tb in panelSub) tb.Foreground = subLabel;
         foreach (var r in panelLines) r.Fill = smallLabel;

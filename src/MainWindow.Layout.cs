@@ -30,7 +30,7 @@ namespace TimeFactorWorkbench
         internal RadioButton RbPercent = null!;
         internal RadioButton RbUnits = null!;
         internal Button BtnHelp = null!;
-        internal Button BtnReadSetup = null!;
+        internal Button BtnSettings = null!;
         internal Button BtnCoffee = null!;
         internal Border StatusBar = null!;
         internal TextBlock TxtStatus = null!;
@@ -415,7 +415,7 @@ namespace TimeFactorWorkbench
                 Margin = new Thickness(0, 0, 8, 0),
                 [ToolTip.TipProperty] = "Open the TimeFactor Workbench help manual (PDF)",
             });
-            BtnReadSetup = Named(scope, "BtnReadSetup", new Button
+            BtnSettings = Named(scope, "BtnSettings", new Button
             {
                 Content = "Settings...",
                 MinWidth = 100,
@@ -475,7 +475,7 @@ namespace TimeFactorWorkbench
                                 RbPercent,
                                 RbUnits,
                                 BtnHelp,
-                                BtnReadSetup,
+                                BtnSettings,
                                 BtnCoffee,
                             }
                         },
@@ -597,8 +597,8 @@ namespace TimeFactorWorkbench
 
             PedalCanvas = Named(scope, "PedalCanvas", new Canvas
             {
-                Width = PW,
-                Height = PH,
+                Width = PedalWidth,
+                Height = PedalHeight,
             });
             Face = Named(scope, "Face", new Border
             {

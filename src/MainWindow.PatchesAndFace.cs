@@ -221,7 +221,7 @@ public partial class MainWindow : Window
     {
         PedalBody = new Border
         {
-            Width = PW, Height = PH, CornerRadius = new CornerRadius(26),
+            Width = PedalWidth, Height = PedalHeight, CornerRadius = new CornerRadius(26),
             Background = new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -242,19 +242,19 @@ public partial class MainWindow : Window
 
         // The top and bottom panels are inset 14 units from the body and meet the stripe at
         // StripeTop and StripeBottom, so the stripe shows the body between them.
-        TopPanel = new Border { Width = PW - 28, Height = StripeTop - 14, CornerRadius = new CornerRadius(18, 18, 0, 0), Background = BlackPanel() };
+        TopPanel = new Border { Width = PedalWidth - 28, Height = StripeTop - 14, CornerRadius = new CornerRadius(18, 18, 0, 0), Background = BlackPanel() };
         At(TopPanel, 14, 14);
         Stripe = new Border
         {
-            Width = PW - 28, Height = StripeBottom - StripeTop, BorderBrush = new SolidColorBrush(Color.Parse("#40000000")), BorderThickness = new Thickness(0, 2)
+            Width = PedalWidth - 28, Height = StripeBottom - StripeTop, BorderBrush = new SolidColorBrush(Color.Parse("#40000000")), BorderThickness = new Thickness(0, 2)
         };
         At(Stripe, 14, StripeTop);
-        BottomPanel = new Border { Width = PW - 28, Height = PH - StripeBottom - 14, CornerRadius = new CornerRadius(0, 0, 18, 18), Background = BlackPanel() };
+        BottomPanel = new Border { Width = PedalWidth - 28, Height = PedalHeight - StripeBottom - 14, CornerRadius = new CornerRadius(0, 0, 18, 18), Background = BlackPanel() };
         At(BottomPanel, 14, StripeBottom);
 
         // Fixing screws: one in each corner, gripped with a screwdriver if
         // anyone ever wants to open the thing up.
-        foreach (var (sx, sy) in new[] { (44.0, 150.0), (PW - 44, 150.0), (44.0, 660.0), (PW - 44.0, 660.0) })
+        foreach (var (sx, sy) in new[] { (44.0, 150.0), (PedalWidth - 44, 150.0), (44.0, 660.0), (PedalWidth - 44.0, 660.0) })
         {
             var screw = new Ellipse
             {
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
         brand2.Inlines!.Add(new Run("FACTOR ") { FontWeight = FontWeight.Normal });
         brand2.Inlines!.Add(new Run("WORKBENCH") { FontWeight = FontWeight.Black, FontSize = 15 });
         brand.Children.Add(brand2);
-        At(brand, PW - 30 - 380, StripeTop + 33);
+        At(brand, PedalWidth - 30 - 380, StripeTop + 33);
 
         // Footswitches, each with its LED.
         PlaceFootswitch("Active", "●", 140, out LedActive, out BtnActive);
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
         ToolTip.SetTip(BtnActive, "Active / Bypass");
         ToolTip.SetTip(BtnRepeat, "Repeat (infinite repeat on/off)");
         ToolTip.SetTip(BtnTap, "Tap tempo");
-        At(Label("hold for PLAY ⇄ BANK mode", 15, FontWeight.Normal, SmallLabelBrush), PW - 310, PH - 40);
+        At(Label("hold for PLAY ⇄ BANK mode", 15, FontWeight.Normal, SmallLabelBrush), PedalWidth - 310, PedalHeight - 40);
     }
 
     void UpdateDisplay()

@@ -27,8 +27,8 @@ namespace TimeFactorWorkbench
         public const string HelpFileName = "TimeFactorWorkbenchHelp-V1.1.pdf";
 
         // the size of the pedal face and where the pale stripe starts and ends
-        private const double PW = 1360;
-        private const double PH = 860;
+        private const double PedalWidth = 1360;
+        private const double PedalHeight = 860;
         private const double StripeTop = 392;
         private const double StripeBottom = 542;
 
@@ -158,7 +158,7 @@ namespace TimeFactorWorkbench
             BtnTap.Click += (_, _) => Footswitch("Tap");
             // The knob controllers are read again after the settings dialog closes, because the
             // assignments may have been changed there.
-            BtnReadSetup.Click += async (_, _) => { await new SettingsWindow(this).ShowDialog(this); await ReadKnobControllers(); };
+            BtnSettings.Click += async (_, _) => { await new SettingsWindow(this).ShowDialog(this); await ReadKnobControllers(); };
             BtnHelp.Click += async (_, _) => await OpenHelp();
             BtnRename.Click += async (_, _) => await RenameSelected();
             BtnDelete.Click += async (_, _) => await DeleteSelected();
@@ -272,7 +272,7 @@ namespace TimeFactorWorkbench
         private void FlashTap()
         {
             if (LedTap == null) return;
-            LedTap.Fill = LedRed;
+            LedTap.Fill = LedOn;
             // The Tap light goes dark again after 90 ms, which is short enough for the minimum 100
             // ms beat to still show separate flashes.
             DispatcherTimer.RunOnce(() => { if (LedTap != null) LedTap.Fill = LedOff; }, TimeSpan.FromMilliseconds(90));

@@ -259,13 +259,13 @@ public partial class MainWindow : Window
             // In bank mode an even, nonzero preset number lights the Repeat LED and any other
             // preset lights Active. Preset 0 counts as Active.
             bool bankB = cur > 0 && cur % 2 == 0;
-            LedActive.Fill = (activeOn && !bankB) ? LedRed : LedOff;
-            LedRepeat.Fill = (activeOn && bankB) ? LedRed : LedOff;
+            LedActive.Fill = (activeOn && !bankB) ? LedOn : LedOff;
+            LedRepeat.Fill = (activeOn && bankB) ? LedOn : LedOff;
         }
         else
         {
-            LedActive.Fill = activeOn ? LedRed : LedOff;
-            LedRepeat.Fill = (repeatOn && repeatBlinkOn) ? LedRed : LedOff;
+            LedActive.Fill = activeOn ? LedOn : LedOff;
+            LedRepeat.Fill = (repeatOn && repeatBlinkOn) ? LedOn : LedOff;
         }
         // Tap's LED is driven elsewhere; here it only gets a default fill if it has none.
         if (LedTap.Fill == null) LedTap.Fill = LedOff;
@@ -441,7 +441,7 @@ public partial class MainWindow : Window
         BtnSaveAs.IsEnabled = open || current != null;
         UpdatePresetButtons();
         BtnActive.IsEnabled = BtnRepeat.IsEnabled = BtnTap.IsEnabled = open;
-        BtnReadSetup.IsEnabled = open;
+        BtnSettings.IsEnabled = open;
     }
 
     // --- connection ---

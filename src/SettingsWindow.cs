@@ -80,13 +80,13 @@ namespace TimeFactorWorkbench
             btnTapTest = new Button { Content = "Change Test: Tap C82 > C83 > C82", MinWidth = 220, IsEnabled = false };
             btnRestore = new Button { Content = "Restore Setup from File...", MinWidth = 220 };
             txtBackupStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) };
-            var p1 = new Border
+            var statusPanel = new Border
             {
                 Padding = new Thickness(16, 12),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 BorderBrush = new SolidColorBrush(Color.Parse("#40808080"))
             };
-            p1.Child = new StackPanel
+            statusPanel.Child = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 36,
@@ -143,8 +143,8 @@ namespace TimeFactorWorkbench
             topTabs.Items.Add(Tab("Factory Reset", FactoryResetPage()));
 
             var root = new DockPanel();
-            DockPanel.SetDock(p1, Dock.Top);
-            root.Children.Add(p1);
+            DockPanel.SetDock(statusPanel, Dock.Top);
+            root.Children.Add(statusPanel);
             root.Children.Add(topTabs);
             Content = root;
             AddSendStyles();
@@ -518,18 +518,18 @@ namespace TimeFactorWorkbench
             // Each style sets the Send button's template presenter, not the Button itself, so the
             // blue applies in every pointer state. The hover and pressed rules must follow the
             // base rule in this order to take precedence.
-            Style S(Func<Selector, Selector> sel, IBrush bg)
+            Style SendStyle(Func<Selector, Selector> sel, IBrush bg)
             {
                 var st = new Style(sel);
                 st.Setters.Add(new Setter(ContentPresenter.BackgroundProperty, bg));
                 st.Setters.Add(new Setter(ContentPresenter.ForegroundProperty, Brushes.White));
                 return st;
             }
-            Styles.Add(S(x => x.OfType<Button>().Class("send")
+            Styles.Add(SendStyle(x => x.OfType<Button>().Class("send")
                 .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"), SendBlue));
-            Styles.Add(S(x => x.OfType<Button>().Class("send").Class(":pointerover")
+            Styles.Add(SendStyle(x => x.OfType<Button>().Class("send").Class(":pointerover")
                 .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"), SendBlueHover));
-            Styles.Add(S(x => x.OfType<Button>().Class("send").Class(":pressed")
+            Styles.Add(SendStyle(x => x.OfType<Button>().Class("send").Class(":pressed")
                 .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"), SendBluePressed));
         }
 

@@ -9,7 +9,7 @@ namespace TimeFactorWorkbench;
 public static class TfUnits
 {
     /// <summary>Scales a 0..1 fraction onto low..high.</summary>
-    static string Cm(double low, double high, string fmt, double p)
+    static string Scale(double low, double high, string fmt, double p)
         => (low + (high - low) * Math.Clamp(p, 0, 1)).ToString(fmt, CultureInfo.InvariantCulture);
 
     /// <summary>
@@ -21,7 +21,7 @@ public static class TfUnits
     /// <summary>Formats one knob's value for the given effect index and knob name.</summary>
     public static string Format(int effect, string knob, double pct, double? pedal)
     {
-        // Cm gets this 0..1 fraction and scales it linearly. A reversed range counts down, e.g.
+        // Scale gets this 0..1 fraction and scales it linearly. A reversed range counts down, e.g.
         // effect 1 Xnob at 40%: 20 + (5 - 20) * 0.4 = 14 bits; effect 4 Depth at 50%: -36 + (-30)
         // * 0.5 = -51 dB.
         double p = Math.Clamp(pct, 0, 100) / 100.0;
@@ -31,61 +31,61 @@ public static class TfUnits
         return knob switch
         {
             "Mix" => Pct(pct),
-            "Dly Time A" or "Dly Time B" => effect == 9 ? Pct(pct) : Cm(0, 3000, "0", p) + " ms",
-            "Fdbk A"   => effect == 9 ? Cm(0, 100, "0", p) + "%" : Cm(0, 110, "0", p) + "%",
-            "Fdbk B"   => effect is 6 or 9 ? Pct(pct) : Cm(0, 110, "0", p) + "%",
-            "Dly Mix"  => effect == 9 ? Pct(pct) : Cm(0, 100, "0", p) + "%",
+            "Dly Time A" or "Dly Time B" => effect == 9 ? Pct(pct) : Scale(0, 3000, "0", p) + " ms",
+            "Fdbk A"   => effect == 9 ? Scale(0, 100, "0", p) + "%" : Scale(0, 110, "0", p) + "%",
+            "Fdbk B"   => effect is 6 or 9 ? Pct(pct) : Scale(0, 110, "0", p) + "%",
+            "Dly Mix"  => effect == 9 ? Pct(pct) : Scale(0, 100, "0", p) + "%",
             _ when effect == 9 => Pct(pct),
             _ => effect switch
             {
                 0 or 8 => knob switch
                 {
-                    "Xnob"   => Cm(2, 200, "0", p) + " ms",
-                    "Depth"  => Cm(0, 10, "0.0", p),
-                    "Speed"  => Cm(0, 5, "0.00", p) + " Hz",
-                    "Filter" => Cm(0, 100, "0", p),
+                    "Xnob"   => Scale(2, 200, "0", p) + " ms",
+                    "Depth"  => Scale(0, 10, "0.0", p),
+                    "Speed"  => Scale(0, 5, "0.00", p) + " Hz",
+                    "Filter" => Scale(0, 100, "0", p),
                     _        => Pct(pct),
                 },
                 1 => knob switch
                 {
-                    "Xnob"  => Cm(20, 5, "0", p) + " bits",
-                    "Depth" => Cm(0, 20, "0.0", p),
+                    "Xnob"  => Scale(20, 5, "0", p) + " bits",
+                    "Depth" => Scale(0, 20, "0.0", p),
                     _       => Pct(pct),
                 },
                 2 => knob switch
                 {
-                    "Xnob"   => Cm(0, 10, "0.0", p),
-                    "Depth"  => Cm(0, 10, "0.0", p),
-                    "Speed"  => Cm(0, 10, "0.0", p),
-                    "Filter" => Cm(0, 100, "0", p),
+                    "Xnob"   => Scale(0, 10, "0.0", p),
+                    "Depth"  => Scale(0, 10, "0.0", p),
+                    "Speed"  => Scale(0, 10, "0.0", p),
+                    "Filter" => Scale(0, 100, "0", p),
                     _        => Pct(pct),
                 },
                 3 => knob switch
                 {
-                    "Depth"  => Cm(0, 10, "0.0", p),
-                    "Speed"  => Cm(0, 5, "0.00", p) + " Hz",
-                    "Filter" => Cm(0, 100, "0", p),
+                    "Depth"  => Scale(0, 10, "0.0", p),
+                    "Speed"  => Scale(0, 5, "0.00", p) + " Hz",
+                    "Filter" => Scale(0, 100, "0", p),
                     _        => Pct(pct),
                 },
                 4 => knob switch
                 {
-                    "Depth"  => Cm(-36, -66, "0", p) + " dB",
-                    "Speed"  => Cm(500, 10, "0", p) + " ms",
-                    "Filter" => Cm(0, 100, "0", p),
+                    "Depth"  => Scale(-36, -66, "0", p) + " dB",
+                    "Speed"  => Scale(500, 10, "0", p) + " ms",
+                    "Filter" => Scale(0, 100, "0", p),
                     _        => Pct(pct),
                 },
                 5 => knob switch
                 {
-                    "Xnob"   => Cm(0, 10, "0.0", p),
-                    "Speed"  => Cm(0, 5, "0.00", p) + " Hz",
+                    "Xnob"   => Scale(0, 10, "0.0", p),
+                    "Speed"  => Scale(0, 5, "0.00", p) + " Hz",
                     "Filter" => p < 1.0/3 ? "Low Pass" : p < 2.0/3 ? "Band Pass" : "Hi Pass",
                     _        => Pct(pct),
                 },
                 7 => knob switch
                 {
-                    "Xnob"  => Cm(0, 10, "0.0", p),
-                    "Depth" => Cm(-10, 10, "0", p),
-                    "Speed" => Cm(0, 10, "0.0", p),
+                    "Xnob"  => Scale(0, 10, "0.0", p),
+                    "Depth" => Scale(-10, 10, "0", p),
+                    "Speed" => Scale(0, 10, "0.0", p),
                     _       => Pct(pct),
                 },
                 _ => Pct(pct),

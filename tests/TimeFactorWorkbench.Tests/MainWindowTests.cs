@@ -82,7 +82,7 @@ public class MainWindowTests
     {
         TestApp.FreshHome();
         var (window, _) = await OpenWithPedal();
-        IBrush on = Static<IBrush>("LedRed"), off = Static<IBrush>("LedOff");
+        IBrush on = Static<IBrush>("LedOn"), off = Static<IBrush>("LedOff");
         var active = Field<StompSwitch>(window, "BtnActive");
         FocusDrawsAndClearsItsRing(window, active);
         Press(active, Key.Space);
@@ -249,7 +249,7 @@ public class MainWindowTests
         window.RbBank.IsChecked = true;
         Assert.Equal("2:2 Mod 4", name.Text);
         // Preset 2:2 is the bank's second: the Repeat light stands for it.
-        Assert.Same(Static<IBrush>("LedRed"), Field<Ellipse>(window, "LedRepeat").Fill);
+        Assert.Same(Static<IBrush>("LedOn"), Field<Ellipse>(window, "LedRepeat").Fill);
         Assert.True(TfSettings.Load().BankMode);
         window.RbPlay.IsChecked = true;
         Assert.Equal("Mod 4", name.Text);

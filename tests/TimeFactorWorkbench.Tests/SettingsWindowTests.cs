@@ -14,7 +14,7 @@ public class SettingsWindowTests
 {
     static async Task<SettingsWindow> OpenSettings(MainWindow window)
     {
-        Click(window.BtnReadSetup);
+        Click(window.BtnSettings);
         await Until(() => window.OwnedWindows.OfType<SettingsWindow>().Any());
         var settings = window.OwnedWindows.OfType<SettingsWindow>().Single();
         await Until(() => Field<TextBlock>(settings, "txtFirmware").Text != "(reading...)");
