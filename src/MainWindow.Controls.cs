@@ -60,7 +60,7 @@ public partial class MainWindow
         GeometryGroup plus = new();
         plus.Children.Add(new RectangleGeometry(new Rect(0, 0, 6, 1.5)));
         plus.Children.Add(new RectangleGeometry(new Rect(0, 0, 1.5, 6)));
-        DrawingBrush dots = new()
+        return new DrawingBrush
         {
             TileMode = TileMode.Tile,
             SourceRect = new RelativeRect(0, 0, 6, 6, RelativeUnit.Absolute),
@@ -72,7 +72,6 @@ public partial class MainWindow
                 Geometry = plus
             }
         };
-        return dots;
     }
 
     /// <summary>A knob: its current value above it, its name below, and a
@@ -93,9 +92,7 @@ public partial class MainWindow
 
         // Disabled until there is a sound to edit.
         knobs[slot] = new Knob { Width = 116, Height = 116, IsEnabled = false };
-        // Copied into its own local so the handler keeps this knob's slot.
-        int captured = slot;
-        knobs[slot].UserChanged += _ => OnKnobMoved(captured);
+        knobs[slot].UserChanged += _ => OnKnobMoved(slot);
         At(knobs[slot], cx - 58, cy - 58);
 
         knobLabels[slot] = new TextBlock

@@ -58,7 +58,7 @@ public partial class MainWindow : Window
 
         // The file name is the cleaned name while the patch keeps the typed name, so "A/B" is
         // stored as "AB.syx" but still carries "A/B" inside.
-        string path = Path.Combine(PatchFolder!, SafeFileName(name) + ".syx");
+        string path = Path.Combine(PatchFolder, SafeFileName(name) + ".syx");
         // The check runs before the name is written into the patch, so cancelling here leaves the
         // patch untouched.
         if (File.Exists(path) && !await Dialogs.Confirm(this, $"\"{SafeFileName(name)}\" already exists.\n\nDo you want to replace it?", "Replace"))
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         p.Name = name;
         try
         {
-            Directory.CreateDirectory(PatchFolder!);
+            Directory.CreateDirectory(PatchFolder);
             p.Save(path);
         }
         catch (Exception e)
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         string? name = await Dialogs.AskText(this, "Rename Patch", "New name:", item.ToString());
         // Cancelling, or keeping the same name, does nothing.
         if (name == null || name == item.ToString()) return;
-        string target = Path.Combine(PatchFolder!, SafeFileName(name) + ".syx");
+        string target = Path.Combine(PatchFolder, SafeFileName(name) + ".syx");
         // The comparison ignores case, so renaming "delay" to "Delay" is not taken as a clash with
         // itself.
         if (!string.Equals(target, item.Path, StringComparison.OrdinalIgnoreCase) && File.Exists(target))
@@ -169,14 +169,14 @@ public partial class MainWindow : Window
     {
         try
         {
-            Directory.CreateDirectory(PatchFolder!);
+            Directory.CreateDirectory(PatchFolder);
             if (OperatingSystem.IsWindows())
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{PatchFolder}\"") { UseShellExecute = true });
             else if (OperatingSystem.IsMacOS())
                 System.Diagnostics.Process.Start("open", $"\"{PatchFolder}\"");
             // Other systems hand the folder to the desktop's file manager, as OpenUrl does a page.
             else
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PatchFolder!) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PatchFolder) { UseShellExecute = true });
         }
         catch (Exception e) { Status("Couldn't open the folder: " + e.Message); }
     }
@@ -385,15 +385,14 @@ public partial class MainWindow : Window
     void UpdateDisplay()
     {
         // This can run before BuildPedal, while the text block is still unset.
-        if (TxtPatchName == null!) return;           // the pedal has not been drawn yet
+        if (TxtPatchName == null) return;
         if (current == null) { TxtPatchName.Text = "--------"; TxtPatchFull.Text = " "; return; }
         if (settings.BankMode)
         {
-            int bank = currentPreset;
             // BankMode shows "bank:number " before the name, two presets per bank: 1 gives "1:1",
             // 2 gives "1:2", 3 gives "2:1", 6 gives "3:2". Zero or below gets no prefix, only the
             // name.
-            string numbers = bank > 0 ? $"{(bank + 1) / 2}:{(bank - 1) % 2 + 1} " : "";
+            string numbers = currentPreset > 0 ? $"{(currentPreset + 1) / 2}:{(currentPreset - 1) % 2 + 1} " : "";
             TxtPatchName.Text = numbers + current.Name;
             TxtPatchFull.Text = TfEffects.EffectName(current.Effect);
             return;

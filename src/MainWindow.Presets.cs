@@ -128,13 +128,12 @@ public partial class MainWindow
         selectingPreset = true;
         try
         {
-            var first = LstPresets;
             // The unfiltered case keeps the live collection, so a later read shows up; a filter
             // shows a copy that doesn't follow changes.
             var shown = effect < 0
                 ? (System.Collections.IEnumerable)presets
                 : presets.Where(i => i.Patch.Effect == effect).ToList();
-            first.ItemsSource = shown;
+            LstPresets.ItemsSource = shown;
         }
         finally { selectingPreset = false; }
 

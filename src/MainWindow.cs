@@ -28,14 +28,13 @@ public partial class MainWindow : Window
             app.RequestedThemeVariant = t.Dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
             // The accent colour and its six lighter and darker steps are written into application
             // resources, so every window picks them up, not just this one.
-            var appRes = (System.Collections.Generic.IDictionary<object, object?>)app.Resources;
-            appRes["SystemAccentColor"] = t.Accent;
-            appRes["SystemAccentColorDark1"] = Darken(t.Accent, 0.1);
-            appRes["SystemAccentColorDark2"] = Darken(t.Accent, 0.2);
-            appRes["SystemAccentColorDark3"] = Darken(t.Accent, 0.3);
-            appRes["SystemAccentColorLight1"] = Lighten(t.Accent, 0.1);
-            appRes["SystemAccentColorLight2"] = Lighten(t.Accent, 0.2);
-            appRes["SystemAccentColorLight3"] = Lighten(t.Accent, 0.3);
+            app.Resources["SystemAccentColor"] = t.Accent;
+            app.Resources["SystemAccentColorDark1"] = Darken(t.Accent, 0.1);
+            app.Resources["SystemAccentColorDark2"] = Darken(t.Accent, 0.2);
+            app.Resources["SystemAccentColorDark3"] = Darken(t.Accent, 0.3);
+            app.Resources["SystemAccentColorLight1"] = Lighten(t.Accent, 0.1);
+            app.Resources["SystemAccentColorLight2"] = Lighten(t.Accent, 0.2);
+            app.Resources["SystemAccentColorLight3"] = Lighten(t.Accent, 0.3);
         }
 
         // Theme brushes.
@@ -94,14 +93,13 @@ public partial class MainWindow : Window
         // Tab brushes.
         if (Application.Current is { } app2)
         {
-            var ar = (System.Collections.Generic.IDictionary<object, object?>)app2.Resources;
-            ar["TfTabBrush"] = B(t.Dark ? Color.Parse("#2A2A2A") : Color.Parse("#E2E2E2"));
-            ar["TfTabHoverBrush"] = B(t.Dark ? Color.Parse("#363636") : Color.Parse("#EEEEEE"));
-            ar["TfTabSelectedBrush"] = B(t.Dark ? Color.Parse("#202020") : Colors.White);
-            ar["TfTabBorderBrush"] = B(t.Dark ? Color.Parse("#5A5A5A") : Color.Parse("#9A9A9A"));
-            ar["TfTabTextBrush"] = B(t.Dark ? Color.Parse("#F2F2F2") : Color.Parse("#1B1B1B"));
-            ar["TfTabRowAltBrush"] = B(t.Dark ? Color.Parse("#2A2A2A") : Color.Parse("#F3F3F3"));
-            ar["TfInfoBrush"] = B(t.Dark ? Color.Parse("#4CC2FF") : Color.Parse("#0067C0"));
+            app2.Resources["TfTabBrush"] = B(t.Dark ? Color.Parse("#2A2A2A") : Color.Parse("#E2E2E2"));
+            app2.Resources["TfTabHoverBrush"] = B(t.Dark ? Color.Parse("#363636") : Color.Parse("#EEEEEE"));
+            app2.Resources["TfTabSelectedBrush"] = B(t.Dark ? Color.Parse("#202020") : Colors.White);
+            app2.Resources["TfTabBorderBrush"] = B(t.Dark ? Color.Parse("#5A5A5A") : Color.Parse("#9A9A9A"));
+            app2.Resources["TfTabTextBrush"] = B(t.Dark ? Color.Parse("#F2F2F2") : Color.Parse("#1B1B1B"));
+            app2.Resources["TfTabRowAltBrush"] = B(t.Dark ? Color.Parse("#2A2A2A") : Color.Parse("#F3F3F3"));
+            app2.Resources["TfInfoBrush"] = B(t.Dark ? Color.Parse("#4CC2FF") : Color.Parse("#0067C0"));
         }
 
         // Toolbar controls.
@@ -255,10 +253,9 @@ public partial class MainWindow : Window
         if (LedActive == null) return;
         if (settings.BankMode)
         {
-            int cur = currentPreset;
             // In bank mode an even, nonzero preset number lights the Repeat LED and any other
             // preset lights Active. Preset 0 counts as Active.
-            bool bankB = cur > 0 && cur % 2 == 0;
+            bool bankB = currentPreset > 0 && currentPreset % 2 == 0;
             LedActive.Fill = (activeOn && !bankB) ? LedOn : LedOff;
             LedRepeat.Fill = (activeOn && bankB) ? LedOn : LedOff;
         }

@@ -128,9 +128,9 @@ public sealed class TfMidi : IDisposable
         if (output is null) throw new InvalidOperationException("The TimeFactor isn't connected.");
         // The channel is 1-based (1..16) and shifted to the 0..15 wire value. Controller, value
         // and channel are clamped rather than rejected, so 200 goes out as 127.
-        output.SendEvent(new ControlChangeEvent((SevenBitNumber)(byte)Math.Clamp(controller, 0, 127),
-                                                (SevenBitNumber)(byte)Math.Clamp(value, 0, 127))
-        { Channel = (FourBitNumber)(byte)Math.Clamp(channel - 1, 0, 15) });
+        output.SendEvent(new ControlChangeEvent((SevenBitNumber)Math.Clamp(controller, 0, 127),
+                                                (SevenBitNumber)Math.Clamp(value, 0, 127))
+        { Channel = (FourBitNumber)Math.Clamp(channel - 1, 0, 15) });
     }
 
     /// <summary>Send a Program Change on the pedal's RCV CTL channel (recall a SysEx preset by number).</summary>
@@ -140,8 +140,8 @@ public sealed class TfMidi : IDisposable
         if (output is null) throw new InvalidOperationException("The TimeFactor isn't connected.");
         // The program number is clamped to 0..127, and the channel is mapped from 1..16 the same
         // way as in SendCC.
-        output.SendEvent(new ProgramChangeEvent((SevenBitNumber)(byte)Math.Clamp(program, 0, 127))
-        { Channel = (FourBitNumber)(byte)Math.Clamp(channel - 1, 0, 15) });
+        output.SendEvent(new ProgramChangeEvent((SevenBitNumber)Math.Clamp(program, 0, 127))
+        { Channel = (FourBitNumber)Math.Clamp(channel - 1, 0, 15) });
     }
 
     public void Dispose() => Close();
