@@ -636,7 +636,7 @@ namespace TimeFactorWorkbench
             PrgPresets = Named(scope, "PrgPresets", new ProgressBar
             {
                 Minimum = 0,
-                Maximum = 100,
+                Maximum = PresetCount,
                 Height = 6,
                 MinHeight = 6,
                 IsVisible = false,

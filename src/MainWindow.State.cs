@@ -296,7 +296,7 @@ namespace TimeFactorWorkbench
             for (var slot = 0; slot < 10; slot++)
             {
                 // settings values are the controller number + 5
-                int raw = setup.GetValue(1, 18 + slot);
+                int raw = setup.GetValue(TfSetup.RcvCtlLine, KnobControllerPosition + slot);
                 // Raw values 5..132 map to controllers 0..127; anything outside that range means
                 // no controller is assigned and is stored as -1.
                 ccs[slot] = raw >= 5 && raw <= 132 ? raw - 5 : -1;

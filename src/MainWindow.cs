@@ -183,8 +183,8 @@ public partial class MainWindow : Window
     /// becomes 50.0 and 32736 becomes 100.0. FromPercent is the inverse and rounds to the nearest
     /// raw step, so a round trip can move a value by one raw unit.
     /// </summary>
-    private static double ToPercent(int raw) => Math.Round(raw * 100.0 / 32736.0, 1);
-    private static int FromPercent(double pct) => (int)Math.Round(pct * 32736.0 / 100.0);
+    private static double ToPercent(int raw) => Math.Round(raw * 100.0 / TfPatch.KnobMax, 1);
+    private static int FromPercent(double pct) => (int)Math.Round(pct * TfPatch.KnobMax / 100.0);
 
     private void OnKnobMoved(int slot)
     {

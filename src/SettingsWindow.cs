@@ -320,10 +320,8 @@ namespace TimeFactorWorkbench
         private async Task TapChangeTest()
         {
             if (setup == null || !setup.ChecksumOk) return;
-            // Position 15 in section 1 is taken here to be the Tap controller. The pedal code 87
-            // is C82, because the code minus 5 gives the CC number.
-            const int position = 15;
-            var current = setup.GetValue(1, position);
+            // The pedal code 87 is C82, because the code minus 5 gives the CC number.
+            var current = setup.GetValue(TfSetup.RcvCtlLine, TfSetup.RcvCtlTap);
             if (current != 87)   // C82
             {
                 await Dialogs.Message(this,
@@ -342,20 +340,20 @@ namespace TimeFactorWorkbench
             try
             {
                 // Preserve the whole settings block; only the Tap value changes.
-                var changed = before.WithValue(1, position, 88);   // C83
+                var changed = before.WithValue(TfSetup.RcvCtlLine, TfSetup.RcvCtlTap, 88);   // C83
                 main.SendRawSysex(changed.Raw);
                 txtBackupStatus.Text = "Sent the change (Tap = C83). Reading it back...";
                 await Task.Delay(1500);
                 var read1 = await main.RequestSetup();
                 // -1 stands for "no answer", so it can never equal 88 and the report can tell
                 // silence apart from OFF.
-                var tapAfter = read1?.GetValue(1, position) ?? -1;
+                var tapAfter = read1?.GetValue(TfSetup.RcvCtlLine, TfSetup.RcvCtlTap) ?? -1;
                 var switched = tapAfter == 88;
                 // Always put it back, whatever the pedal said.
                 main.SendRawSysex(before.Raw);
                 await Task.Delay(1500);
                 var read2 = await main.RequestSetup();
-                var restored = read2 != null && read2.GetValue(1, position) == 87;
+                var restored = read2 != null && read2.GetValue(TfSetup.RcvCtlLine, TfSetup.RcvCtlTap) == 87;
                 // setup is updated only on a real answer; otherwise the last known block stays for
                 // later sends.
                 if (read2 != null) setup = read2;
@@ -747,19 +745,19 @@ namespace TimeFactorWorkbench
             // 1-16.
             cboRcvCh.SelectedIndex = Math.Clamp(s.Get(TfSetup.RcvChannel), 0, 17);
             // The transmit list has 16 entries, so raw 0-15 is channel 1-16.
-            cboXmtCh.SelectedIndex = Math.Clamp(s.GetValue(1, 8), 0, 15);
-            chkCtlXmt.IsChecked = s.GetValue(3, 11) != 0;
-            chkPgmXmt.IsChecked = s.GetValue(3, 12) != 0;
-            chkClkIn.IsChecked = s.GetValue(3, 10) != 0;
-            chkClkOut.IsChecked = s.GetValue(3, 18) != 0;
-            chkClkFlt.IsChecked = s.GetValue(3, 19) != 0;
+            cboXmtCh.SelectedIndex = Math.Clamp(s.GetValue(TfSetup.XmtChannelLine, TfSetup.XmtChannelIndex), 0, 15);
+            chkCtlXmt.IsChecked = s.GetValue(TfSetup.FlagsLine, TfSetup.CtlXmt) != 0;
+            chkPgmXmt.IsChecked = s.GetValue(TfSetup.FlagsLine, TfSetup.PgmXmt) != 0;
+            chkClkIn.IsChecked = s.GetValue(TfSetup.FlagsLine, TfSetup.ClkIn) != 0;
+            chkClkOut.IsChecked = s.GetValue(TfSetup.FlagsLine, TfSetup.ClkOut) != 0;
+            chkClkFlt.IsChecked = s.GetValue(TfSetup.FlagsLine, TfSetup.ClkFlt) != 0;
 
             // FillPages must run before ApplyAssignments. The codes stored here are the baseline
             // for deciding whether the user changed a row.
             loadedCodes.Clear();   // what the pedal has now, so an unchanged list is never "rewritten"
             foreach (var (a, cb) in ctlCombos)
             {
-                var code = s.GetValue(1, a.Position);
+                var code = s.GetValue(TfSetup.RcvCtlLine, a.Position);
                 loadedCodes[a] = code;
                 // The raw code is stored before conversion, so unknown codes survive a round trip
                 // even though the combo cannot show them.
@@ -808,12 +806,12 @@ namespace TimeFactorWorkbench
         /// </summary>
         private TfSetup SetupFromPages(TfSetup s) =>
             s.With(TfSetup.RcvChannel, Math.Max(0, cboRcvCh.SelectedIndex))
-             .WithValue(1, 8, Math.Max(0, cboXmtCh.SelectedIndex))
-             .WithValue(3, 11, chkCtlXmt.IsChecked == true ? 1 : 0)
-             .WithValue(3, 12, chkPgmXmt.IsChecked == true ? 1 : 0)
-             .WithValue(3, 10, chkClkIn.IsChecked == true ? 1 : 0)
-             .WithValue(3, 18, chkClkOut.IsChecked == true ? 1 : 0)
-             .WithValue(3, 19, chkClkFlt.IsChecked == true ? 1 : 0)
+             .WithValue(TfSetup.XmtChannelLine, TfSetup.XmtChannelIndex, Math.Max(0, cboXmtCh.SelectedIndex))
+             .WithValue(TfSetup.FlagsLine, TfSetup.CtlXmt, chkCtlXmt.IsChecked == true ? 1 : 0)
+             .WithValue(TfSetup.FlagsLine, TfSetup.PgmXmt, chkPgmXmt.IsChecked == true ? 1 : 0)
+             .WithValue(TfSetup.FlagsLine, TfSetup.ClkIn, chkClkIn.IsChecked == true ? 1 : 0)
+             .WithValue(TfSetup.FlagsLine, TfSetup.ClkOut, chkClkOut.IsChecked == true ? 1 : 0)
+             .WithValue(TfSetup.FlagsLine, TfSetup.ClkFlt, chkClkFlt.IsChecked == true ? 1 : 0)
              .With(TfSetup.BypassType, Math.Max(0, cboBypassType.SelectedIndex))
              .With(TfSetup.KillDry, chkKillDry.IsChecked == true ? 1 : 0)
              .With(TfSetup.GlobalMix, chkGlobalMix.IsChecked == true ? 1 : 0)
@@ -844,7 +842,7 @@ namespace TimeFactorWorkbench
                 // index the loaded code maps to. A loaded code of 1-4 is shown as some index, so
                 // leaving that combo alone writes nothing and the pedal keeps its other source.
                 if (now != TfAssignments.ControllerToIndex(loaded))
-                    s = s.WithValue(1, a.Position, TfAssignments.IndexToController(now));
+                    s = s.WithValue(TfSetup.RcvCtlLine, a.Position, TfAssignments.IndexToController(now));
             }
             foreach (var (a, cb) in auxCombos)
             {

@@ -32,7 +32,7 @@ public class TfSetup
     {
         if (data == null || data.Length < 10) return null;
         int k = data[0] == 0xF0 ? 1 : 0;
-        if (data[k] != 0x1C || data[k + 1] != 0x70 || data[k + 3] != SysvarsDump) return null;
+        if (data[k] != TfPatch.Eventide || data[k + 1] != TfPatch.H4000 || data[k + 3] != SysvarsDump) return null;
         int start = k + 4, end = data.Length;
         while (end > start && (data[end - 1] == 0xF7 || data[end - 1] == 0)) end--;
         // Trailing 0xF7 and 0x00 bytes are already cut off. CRLF is folded to LF so no line keeps
@@ -45,7 +45,7 @@ public class TfSetup
     }
 
     public static byte[] RequestMessage(byte sysexId = 1)
-        => new byte[] { 0xF0, 0x1C, 0x70, sysexId, SysvarsWant, 0xF7 };
+        => new byte[] { 0xF0, TfPatch.Eventide, TfPatch.H4000, sysexId, SysvarsWant, 0xF7 };
 
     // Line 0 is "[SYSTEM] <firmware> <product code>"; the firmware is the token holding a dot.
     public string Firmware => lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries)
@@ -105,7 +105,7 @@ public class TfSetup
         // The fresh checksum goes into a copy, so lines keeps its own C_ text.
         l[loc] = "C_" + ComputeChecksum().ToString("x");
         // The frame ends with a 0x00 followed by the end-of-exclusive byte.
-        var b = new List<byte> { 0xF0, 0x1C, 0x70, sysexId, SysvarsDump };
+        var b = new List<byte> { 0xF0, TfPatch.Eventide, TfPatch.H4000, sysexId, SysvarsDump };
         // Lines are joined with CRLF, and the last line also ends in CRLF.
         b.AddRange(Encoding.ASCII.GetBytes(string.Join("\r\n", l) + "\r\n"));
         b.Add(0x00);
