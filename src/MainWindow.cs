@@ -322,12 +322,12 @@ public partial class MainWindow : Window
         catch (Exception ex) { await Dialogs.Message(this, $"Couldn't open the help manual.\n\nDetails: {ex.Message}"); }
     }
 
-    // --- public API for the guided setup wizard ---
+    // --- what the settings window calls ---
 
     /// <summary>True when the TimeFactor's MIDI ports are connected.</summary>
     public bool IsPedalConnected => midi.IsOpen;
 
-    /// <summary>Ask the TimeFactor to send its current patch now (the wizard uses this to read the pedal). Returns null on timeout.</summary>
+    /// <summary>Ask the TimeFactor to send its setup now (the settings window reads the pedal through this). Returns null on timeout.</summary>
     public async Task<TfSetup?> RequestSetup()
     {
         if (!midi.IsOpen) return null;
@@ -367,7 +367,7 @@ public partial class MainWindow : Window
         if (channel is >= 1 and <= 16 && channel != settings.MidiChannel) { settings.MidiChannel = channel; settings.Save(); }
     }
 
-    /// <summary>Send a raw SysEx message to the TimeFactor (used by the setup wizard).</summary>
+    /// <summary>Send a raw SysEx message to the TimeFactor (used by the settings window).</summary>
     public void SendRawSysex(byte[] message) { lastSend = DateTime.Now; midi.SendSysex(message); }
 
     private void ShowPatch(TfPatch? p)
