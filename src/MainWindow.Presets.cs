@@ -403,7 +403,7 @@ public partial class MainWindow
     }
 
     /// <summary>The whole list as one run of complete sysex messages.</summary>
-    private static byte[] PresetFileBytes(System.Collections.Generic.IEnumerable<PresetItem> items)
+    private static byte[] PresetFileBytes(IEnumerable<PresetItem> items)
         => items.SelectMany(i => i.Patch.ToSysex()).ToArray();
 
     /// <summary>Finds (and reads) the complete TimeFactor sysex dumps in a

@@ -371,6 +371,6 @@ namespace TimeFactorWorkbench
         public static string PatchFolder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "SyveVo", "TimeFactor Patches");
 
-        private static Avalonia.Media.SolidColorBrush B(Color c) => new(c, 1.0);
+        private static SolidColorBrush B(Color c) => new(c, 1.0);
     }
 }

@@ -171,7 +171,7 @@ public partial class MainWindow : Window
     {
         Color red = Color.Parse("#FF3B30"), grn = Color.Parse("#22FF44");
         LedConnected.Fill = midi.IsOpen ? new SolidColorBrush(grn) : B(red);
-        LedConnected.Effect = new Avalonia.Media.DropShadowEffect
+        LedConnected.Effect = new DropShadowEffect
         {
             Color = midi.IsOpen ? grn : red,
             BlurRadius = 10, OffsetX = 0, OffsetY = 0, Opacity = 0.9

@@ -34,9 +34,9 @@ namespace TimeFactorWorkbench
         private readonly Button btnRestore;
         private readonly ComboBox cboXmtCh;
         private readonly CheckBox chkCtlXmt, chkPgmXmt, chkClkIn, chkClkOut, chkClkFlt;
-        private readonly Avalonia.Controls.Button btnMidiSend;
-        private readonly Avalonia.Controls.Button btnMidiReload;
-        private readonly Avalonia.Controls.TextBlock txtMidiStatus;
+        private readonly Button btnMidiSend;
+        private readonly Button btnMidiReload;
+        private readonly TextBlock txtMidiStatus;
         private readonly ComboBox cboRcvCh;
         private readonly Dictionary<Assignment, ComboBox> ctlCombos;
         private readonly Dictionary<Assignment, ComboBox> auxCombos;
@@ -389,14 +389,14 @@ namespace TimeFactorWorkbench
             }
             Directory.CreateDirectory(BackupFolder);
             var start = await StorageProvider.TryGetFolderFromPathAsync(new Uri(BackupFolder));
-            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Restore TimeFactor Setup",
                 AllowMultiple = false,
                 SuggestedStartLocation = start,
                 FileTypeFilter = new[]
                 {
-                    new Avalonia.Platform.Storage.FilePickerFileType("TimeFactor setup") { Patterns = new[] { "*.syx" } }
+                    new FilePickerFileType("TimeFactor setup") { Patterns = new[] { "*.syx" } }
                 }
             });
             // An empty list means the picker was cancelled.
@@ -410,7 +410,7 @@ namespace TimeFactorWorkbench
             TfSetup? file = null;
             // Any read or parse error is treated as an invalid file. A missing local path also
             // ends up here.
-            try { file = TfSetup.FromSysex(System.IO.File.ReadAllBytes(path!)); } catch { /* not a valid setup */ }
+            try { file = TfSetup.FromSysex(File.ReadAllBytes(path!)); } catch { /* not a valid setup */ }
             if (file == null || !file.ChecksumOk)
             {
                 await Dialogs.Message(this, "That file isn't a valid TimeFactor setup.");
