@@ -361,15 +361,15 @@ public partial class MainWindow : Window
         // Brand plaque
         var brand = new StackPanel { Width = 380, Spacing = 6 };
         brand.Children.Add(new TextBlock { Text = "Sierra Digital Audio", FontSize = 34, FontWeight = FontWeight.Black, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
-        var brand2 = new TextBlock { FontSize = 27, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, LetterSpacing = 3 };
+        var productName = new TextBlock { FontSize = 27, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, LetterSpacing = 3 };
         // The brand texts are added to stripeTexts so they are styled along with the effect names
         // on the stripe.
         stripeTexts.Add(brand.Children.Cast<TextBlock>().First());
-        stripeTexts.Add(brand2);
-        brand2.Inlines!.Add(new Run("TIME") { FontWeight = FontWeight.Black });
-        brand2.Inlines!.Add(new Run("FACTOR ") { FontWeight = FontWeight.Normal });
-        brand2.Inlines!.Add(new Run("WORKBENCH") { FontWeight = FontWeight.Black, FontSize = 15 });
-        brand.Children.Add(brand2);
+        stripeTexts.Add(productName);
+        productName.Inlines!.Add(new Run("TIME") { FontWeight = FontWeight.Black });
+        productName.Inlines!.Add(new Run("FACTOR ") { FontWeight = FontWeight.Normal });
+        productName.Inlines!.Add(new Run("WORKBENCH") { FontWeight = FontWeight.Black, FontSize = 15 });
+        brand.Children.Add(productName);
         At(brand, PedalWidth - 30 - 380, StripeTop + 33);
 
         // Footswitches, each with its LED.
